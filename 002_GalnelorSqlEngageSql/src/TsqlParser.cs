@@ -48,6 +48,16 @@ namespace Galnelor.SqlEngage.Sql
         /// </summary>
         _TsqlParser* _parser;
 
+        public TsqlParser()
+        {
+            _parser = ATDotNetInterop.CreateParser();
+        }
+
+        ~TsqlParser()
+        {
+            Dispose(false);
+        }
+
         /// <summary>
         /// Sets or gets current parser state.
         /// </summary>
