@@ -58,10 +58,10 @@ namespace Galnelor.SqlEngage.Sql.Tests
         {
             using (TsqlParser parser = new TsqlParser())
             {
-                List<Batch> batches = parser.Validate("SELECT 1\nGO\nSELECT FROM WHERE");
+                List<Batch> batches = parser.Validate("SELECT 1\nGO\nSELECT FROM WHERE\nGO\nSELECT 'unclosed");
                 Batch batch = parser.ValidateBatch("SELECT 1", false);
 
-                Assert.Equal(new[] { 0, 1 }, batches.ConvertAll(b => b.Errors));
+                Assert.Equal(new[] { 0, 1, 1 }, batches.ConvertAll(b => b.Errors));
                 Assert.All(batches, b => Assert.Equal("", b.Sqml));
                 Assert.Equal(0, batch.Errors);
                 Assert.Equal("", batch.Sqml);

@@ -165,7 +165,8 @@ namespace Galnelor.SqlEngage.Sql.Runtime
                 IList<ParseError> errors, violations = new ParseError[0];
                 TSqlFragment tree = Grammar(SqlVersion.Sql180, batch.QuotedIdentifierOn).Parse(new StringReader(text), out errors);
                 // The grammar takes GO for a batch separator; inside a batch the server rejects it.
-                errors = errors.Concat(tree.ScriptTokenStream.Where(t => t.TokenType == TSqlTokenType.Go)
+                // A text that fails to split into tokens has no token stream.
+                errors = errors.Concat((tree.ScriptTokenStream ?? new TSqlParserToken[0]).Where(t => t.TokenType == TSqlTokenType.Go)
                     .Select(t => new ParseError(46010, t.Offset, t.Line, t.Column, "Incorrect syntax near '" + t.Text + "'."))).ToList();
                 if (errors.Count == 0)
                     Grammar(parser->Version, batch.QuotedIdentifierOn).Parse(new StringReader(text), out violations);
