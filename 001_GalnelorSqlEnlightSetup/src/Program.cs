@@ -62,7 +62,8 @@ namespace Galnelor.SqlEnlight.Setup
 				}
 			}
 
-			oResult=type.InvokeMember( "ProductInfo",BindingFlags.GetProperty, null, oInstaller, new object[]{szProductCode,"VersionString"});
+			// Installer raises an error when asked about a product it does not know.
+			oResult=found ? type.InvokeMember( "ProductInfo",BindingFlags.GetProperty, null, oInstaller, new object[]{szProductCode,"VersionString"}) : null;
 			Version sCurrentVersion=new Version(1,0,0,0),
 					sOldVersion=new Version(1,6,0,0);
 
@@ -84,7 +85,7 @@ namespace Galnelor.SqlEnlight.Setup
 					{
 						// REINSTALL=ALL with REINSTALLMODE=vomus reinstalls every feature over the
 						// existing copy instead of running a separate uninstall.
-						string szMsiLongProperties=String.Format("/i \"{0}\" REINSTALL=ALL REINSTALLMODE=vomus", "sqlenlight.msi");
+						string szMsiLongProperties=String.Format("/i \"{0}\\{1}\" REINSTALL=ALL REINSTALLMODE=vomus", szCurrentLocation, "sqlenlight.msi");
 						ProcessStartInfo psi=new ProcessStartInfo("msiexec.exe",szMsiLongProperties);
 						Process p=Process.Start(psi);
 						p.WaitForInputIdle();
@@ -93,9 +94,9 @@ namespace Galnelor.SqlEnlight.Setup
 				}
 			else
 			{
-				// The package path is relative, so msiexec resolves it against the working
+				// The package is taken from the setup program's own folder, whatever the working
 				// directory.
-				string szMsiLongProperties=String.Format("\"{0}\"", "sqlenlight.msi");
+				string szMsiLongProperties=String.Format("\"{0}\\{1}\"", szCurrentLocation, "sqlenlight.msi");
 				ProcessStartInfo psi=new ProcessStartInfo("msiexec.exe",szMsiLongProperties);
 				Process p=Process.Start(psi);
 				p.WaitForInputIdle();
