@@ -49,10 +49,10 @@ namespace Galnelor.SqlEnlight.Setup
 
 			oResult=type.InvokeMember("Products",BindingFlags.GetProperty,null,oInstaller,null);
 
-			System.Collections.IEnumerable foo=(System.Collections.IEnumerable)oResult;
+			System.Collections.IEnumerable products=(System.Collections.IEnumerable)oResult;
 			bool found=false;
 
-			foreach(string pc in foo)
+			foreach(string pc in products)
 			{
 				// Product codes are GUID strings, so the match ignores case.
 				if(String.Compare(pc, szProductCode,true)==0)
