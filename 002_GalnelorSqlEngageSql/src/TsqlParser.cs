@@ -65,7 +65,7 @@ namespace Galnelor.SqlEngage.Sql
         {
             get { return (int)ATDotNetInterop.GetParseMode(_parser); }
             // The int is cast straight to the enum with no range check on the managed side.
-            set { ATDotNetInterop.SetParseMode(_parser, (global::Galnelor.SqlEngage.Sql.ParseMode)value); }
+            set { ATDotNetInterop.SetParseMode(_parser, (ParseMode)value); }
         }
 
         /// <summary>
@@ -96,10 +96,8 @@ namespace Galnelor.SqlEngage.Sql
                 // The UTF-16 copy is freed as soon as SetErrorFile returns, so the pointer is
                 // valid only for the duration of that call.
                 IntPtr marshaled = Marshal.StringToHGlobalUni(value);
-                char* s = (char*)marshaled.ToPointer();
-                ATDotNetInterop.SetErrorFile(_parser, s);
-                IntPtr ptr = new IntPtr(s);
-                Marshal.FreeHGlobal(ptr);
+                ATDotNetInterop.SetErrorFile(_parser, (char*)marshaled.ToPointer());
+                Marshal.FreeHGlobal(marshaled);
             }
         }
 
@@ -128,14 +126,12 @@ namespace Galnelor.SqlEngage.Sql
             if (input == null)
                 throw new ArgumentNullException("input");
 
-            String intermediateBuffer = input;
             batch = new Batch();
 
             try
             {
                 // Marshal.StringToHGlobalUni returns unallocated zero-based character array for null or empty strings.
-                IntPtr marshaled = Marshal.StringToHGlobalUni(intermediateBuffer);
-                chars = (char*)marshaled.ToPointer();
+                chars = (char*)Marshal.StringToHGlobalUni(input).ToPointer();
 
                 _batch = ATDotNetInterop.ParseBatch(_parser, chars, quotedIdentifierOn, validateOnly);
                 // Each native string is copied into a managed string here, before the finally
@@ -156,15 +152,10 @@ namespace Galnelor.SqlEngage.Sql
             {
                 // finalize native code memory
                 if (_batch != null)
-                {
-                    _Batch* x = _batch;
-                    if (x != null)
-                        ATDotNetInterop.DeleteNative(x, 1);
-                }
+                    ATDotNetInterop.DeleteNative(_batch, 1);
                 // If marshalling threw before assignment, chars is still null and this frees
                 // IntPtr.Zero, which FreeHGlobal ignores.
-                IntPtr ptr = new IntPtr(chars);
-                Marshal.FreeHGlobal(ptr);
+                Marshal.FreeHGlobal(new IntPtr(chars));
             }
 
             return batch;
@@ -222,17 +213,14 @@ namespace Galnelor.SqlEngage.Sql
             if (batchTerminator == null)
                 throw new ArgumentNullException("batchTerminator");
 
-            String intermediateBuffer = input;
             List<Batch> batches = new List<Batch>();
             Batch batch = null;
             try
             {
                 // Marshal.StringToHGlobalUni returns unallocated zero-based character array for null or empty strings.
-                IntPtr marshaled = Marshal.StringToHGlobalUni(intermediateBuffer);
-                iBuffer = (char*)marshaled.ToPointer();
+                iBuffer = (char*)Marshal.StringToHGlobalUni(input).ToPointer();
 
-                IntPtr m2 = Marshal.StringToHGlobalUni(batchTerminator);
-                bTerminator = (char*)m2.ToPointer();
+                bTerminator = (char*)Marshal.StringToHGlobalUni(batchTerminator).ToPointer();
 
                 // Both buffers must stay allocated until every batch has been copied out, so they
                 // are freed only in the finally block.
@@ -262,17 +250,11 @@ namespace Galnelor.SqlEngage.Sql
             {
                 // finalize native code memory
                 if (_batchList != null)
-                {
-                    _BatchList* x = _batchList;
-                    if (x != null)
-                        ATDotNetInterop.DeleteNative(x, 1);
-                }
+                    ATDotNetInterop.DeleteNative(_batchList, 1);
                 // Either buffer may still be null if an earlier marshalling call threw; freeing
                 // IntPtr.Zero has no effect.
-                IntPtr ptr1 = new IntPtr(iBuffer);
-                Marshal.FreeHGlobal(ptr1);
-                IntPtr ptr2 = new IntPtr(bTerminator);
-                Marshal.FreeHGlobal(ptr2);
+                Marshal.FreeHGlobal(new IntPtr(iBuffer));
+                Marshal.FreeHGlobal(new IntPtr(bTerminator));
             }
 
             return batches;
@@ -445,7 +427,7 @@ namespace Galnelor.SqlEngage.Sql
                 // Advances the parser's own native cursor, so all enumerators over one parser
                 // instance share a single position.
                 _ubatch = ATDotNetInterop.MoveNext(_inst._parser, false);
-                return _ubatch != null ? true : false;
+                return _ubatch != null;
             }
 
             public virtual unsafe object Current
@@ -454,8 +436,7 @@ namespace Galnelor.SqlEngage.Sql
                 // It is meaningful only after MoveNext has returned true.
                 get
                 {
-                    Batch batch = null;
-                    batch = new Batch();
+                    Batch batch = new Batch();
                     batch.Violations = ATDotNetInterop.GetListOfViolations(_ubatch);
                     batch.Errors = ATDotNetInterop.GetErrors(_ubatch);
                     batch.Sqml = new String(ATDotNetInterop.GetSqml(_ubatch));
