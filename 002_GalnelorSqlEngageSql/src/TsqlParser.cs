@@ -115,7 +115,7 @@ namespace Galnelor.SqlEngage.Sql
         /// Shared by ParseBatch and ValidateBatch, which differ only in validateOnly. The whole
         /// input is treated as one batch without any terminator splitting.
         /// </summary>
-        Batch ParseBatch(String input, [MarshalAs(UnmanagedType.U1)] bool quotedIdentifierOn, [MarshalAs(UnmanagedType.U1)] bool validateOnly)
+        Batch ParseBatch(String input, bool quotedIdentifierOn, bool validateOnly)
         {
             _Batch* _batch = null;
             Batch batch = null;
@@ -165,7 +165,7 @@ namespace Galnelor.SqlEngage.Sql
         /// Parses or validates TSQL statement.
         /// </summary>
         /// <param name="input">TSQL statements to be parsed.</param>
-        public Batch ParseBatch(String input, [MarshalAs(UnmanagedType.U1)] bool quotedIdentifierOn)
+        public Batch ParseBatch(String input, bool quotedIdentifierOn)
         {
             return ParseBatch(input, quotedIdentifierOn, false);
         }
@@ -184,7 +184,7 @@ namespace Galnelor.SqlEngage.Sql
         /// Parses or validates TSQL statement.
         /// </summary>
         /// <param name="input">TSQL statements to be parsed.</param>
-        public Batch ParseBatch(TextReader input, [MarshalAs(UnmanagedType.U1)] bool quotedIdentifierOn)
+        public Batch ParseBatch(TextReader input, bool quotedIdentifierOn)
         {
             if (input == null)
                 throw new ArgumentNullException("input");
@@ -200,7 +200,7 @@ namespace Galnelor.SqlEngage.Sql
         /// Shared by every Parse and Validate overload. The input is split at batchTerminator, and
         /// the result holds one Batch per native batch, in native order.
         /// </summary>
-        List<Batch> Parse(String input, String batchTerminator, [MarshalAs(UnmanagedType.U1)] bool quotedIdentifierOn, [MarshalAs(UnmanagedType.U1)] bool validateOnly)
+        List<Batch> Parse(String input, String batchTerminator, bool quotedIdentifierOn, bool validateOnly)
         {
             _BatchList* _batchList = null;
             _Batch* _batch;
@@ -265,7 +265,7 @@ namespace Galnelor.SqlEngage.Sql
         /// Parses or validates TSQL statements.
         /// </summary>
         /// <param name="input">TSQL statements to be parsed.</param>
-        public List<Batch> Parse(String input, String batchTerminator, [MarshalAs(UnmanagedType.U1)] bool quotedIdentifierOn)
+        public List<Batch> Parse(String input, String batchTerminator, bool quotedIdentifierOn)
         {
             return Parse(input, batchTerminator, quotedIdentifierOn, false);
         }
@@ -273,7 +273,7 @@ namespace Galnelor.SqlEngage.Sql
         /// <summary>
         /// Parses or validates TSQL statements.
         /// </summary>
-        public List<Batch> Parse(TextReader input, String batchTerminator, [MarshalAs(UnmanagedType.U1)] bool quotedIdentifierOn)
+        public List<Batch> Parse(TextReader input, String batchTerminator, bool quotedIdentifierOn)
         {
             if (input == null)
                 throw new ArgumentNullException("input");
@@ -309,7 +309,7 @@ namespace Galnelor.SqlEngage.Sql
         /// </summary>
         /// <param name="input">TSQL statements to be parsed.</param>
         /// <param name="quotedIdentifierOn">'Quoted Identifier' setting</param>
-        public List<Batch> Parse(String input, [MarshalAs(UnmanagedType.U1)] bool quotedIdentifierOn)
+        public List<Batch> Parse(String input, bool quotedIdentifierOn)
         {
             // "GO" is the default terminator for every overload that takes none.
             return Parse(input, "GO", quotedIdentifierOn);
@@ -319,7 +319,7 @@ namespace Galnelor.SqlEngage.Sql
         /// Parses or validates TSQL statement.
         /// </summary>
         /// <param name="input">TSQL statement to be parsed.</param>
-        public List<Batch> Parse(TextReader input, [MarshalAs(UnmanagedType.U1)] bool quotedIdentifierOn)
+        public List<Batch> Parse(TextReader input, bool quotedIdentifierOn)
         {
             return Parse(input, "GO", quotedIdentifierOn);
         }
@@ -345,7 +345,7 @@ namespace Galnelor.SqlEngage.Sql
         /// Validates TSQL statements.
         /// </summary>
         /// <param name="input">TSQL statements to be parsed.</param>
-        public List<Batch> Validate(String input, String batchTerminator, [MarshalAs(UnmanagedType.U1)] bool quotedIdentifierOn)
+        public List<Batch> Validate(String input, String batchTerminator, bool quotedIdentifierOn)
         {
             // The same path as Parse, with validateOnly set to true.
             return Parse(input, batchTerminator, quotedIdentifierOn, true);
@@ -355,7 +355,7 @@ namespace Galnelor.SqlEngage.Sql
         /// Validates TSQL statements.
         /// </summary>
         /// <param name="input">TSQL statements to be parsed.</param>
-        public List<Batch> Validate(String input, [MarshalAs(UnmanagedType.U1)] bool quotedIdentifierOn)
+        public List<Batch> Validate(String input, bool quotedIdentifierOn)
         {
             return Validate(input, "GO", quotedIdentifierOn);
         }
@@ -385,7 +385,7 @@ namespace Galnelor.SqlEngage.Sql
         /// </summary>
         /// <param name="input">TSQL statement to be validated.</param>
         /// <returns></returns>
-        public Batch ValidateBatch(String input, [MarshalAs(UnmanagedType.U1)] bool quotedIdentifierOn)
+        public Batch ValidateBatch(String input, bool quotedIdentifierOn)
         {
             // The same single-batch path as ParseBatch, with validateOnly set to true.
             return ParseBatch(input, quotedIdentifierOn, true);
@@ -412,7 +412,7 @@ namespace Galnelor.SqlEngage.Sql
             int _currentIndex;
             bool _validateOnly;
 
-            public enumerator(TsqlParser parserInstance, [MarshalAs(UnmanagedType.U1)] bool validateOnly)
+            public enumerator(TsqlParser parserInstance, bool validateOnly)
             {
                 _inst = parserInstance;
                 _currentIndex = -1;
@@ -421,7 +421,6 @@ namespace Galnelor.SqlEngage.Sql
 
             #region IEnumerator メンバ
 
-            [return: MarshalAs(UnmanagedType.U1)]
             public virtual bool MoveNext()
             {
                 // Advances the parser's own native cursor, so all enumerators over one parser
@@ -456,7 +455,7 @@ namespace Galnelor.SqlEngage.Sql
             {
             }
 
-            protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool __gc)
+            protected virtual void Dispose(bool __gc)
             {
                 if (__gc)
                     RefleshDataMembers();
@@ -476,7 +475,7 @@ namespace Galnelor.SqlEngage.Sql
         /// Both branches release the native parser, so the native memory is freed the same way
         /// whatever the value of __gc.
         /// </summary>
-        protected void Dispose([MarshalAs(UnmanagedType.U1)] bool __gc)
+        protected void Dispose(bool __gc)
         {
             if (__gc)
             {
