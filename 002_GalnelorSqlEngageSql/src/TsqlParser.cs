@@ -391,12 +391,12 @@ namespace Galnelor.SqlEngage.Sql
             return ParseBatch(input, quotedIdentifierOn, true);
         }
 
-        void RefleshDataMembers()
+        void ReleaseDataMembers()
         {
-            RefleshDataMembers_internal();
+            ReleaseDataMembers_internal();
         }
 
-        void RefleshDataMembers_internal()
+        void ReleaseDataMembers_internal()
         {
             // Nulling the pointer after deletion makes a second Dispose a no-op instead of a
             // second native delete.
@@ -451,14 +451,14 @@ namespace Galnelor.SqlEngage.Sql
             }
 
             #endregion
-            void RefleshDataMembers()
+            void ReleaseDataMembers()
             {
             }
 
-            protected virtual void Dispose(bool __gc)
+            protected virtual void Dispose(bool disposing)
             {
-                if (__gc)
-                    RefleshDataMembers();
+                if (disposing)
+                    ReleaseDataMembers();
             }
 
             public void Dispose()
@@ -473,17 +473,17 @@ namespace Galnelor.SqlEngage.Sql
 
         /// <summary>
         /// Both branches release the native parser, so the native memory is freed the same way
-        /// whatever the value of __gc.
+        /// whatever the value of disposing.
         /// </summary>
-        protected void Dispose(bool __gc)
+        protected void Dispose(bool disposing)
         {
-            if (__gc)
+            if (disposing)
             {
-                RefleshDataMembers();
+                ReleaseDataMembers();
             }
             else
             {
-                RefleshDataMembers_internal();
+                ReleaseDataMembers_internal();
             }
         }
 
